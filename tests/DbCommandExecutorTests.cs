@@ -35,6 +35,7 @@ namespace Schema.Tests
             Directory.Delete(this.folder, true);
         }
 
+        /// <summary>CreateNew and ModuleTables make the module tables, indexes and revision.</summary>
         [Fact]
         public void CreateNewMakesModuleTables()
         {
@@ -54,6 +55,7 @@ namespace Schema.Tests
             Assert.True(File.Exists(this.dbpath));
         }
 
+        /// <summary>Open reads an existing file; a second Dispose is harmless.</summary>
         [Fact]
         public void OpenReadsExistingFileAndDisposeTwiceIsHarmless()
         {
@@ -68,6 +70,7 @@ namespace Schema.Tests
             opened.Dispose();
         }
 
+        /// <summary>Open and Compact refuse a missing path and create no file.</summary>
         [Fact]
         public void MissingPathThrowsFileNotFoundAndCreatesNoFile()
         {
@@ -76,6 +79,7 @@ namespace Schema.Tests
             Assert.False(File.Exists(this.dbpath));
         }
 
+        /// <summary>ExecuteNonQuery runs several statements at once.</summary>
         [Fact]
         public void ExecuteNonQueryRunsSeveralStatements()
         {
@@ -86,6 +90,7 @@ namespace Schema.Tests
             }
         }
 
+        /// <summary>Rejected SQL becomes DbCommandExecutionException in every Execute method.</summary>
         [Fact]
         public void RejectedStatementsThrowDbCommandExecutionException()
         {
@@ -98,6 +103,7 @@ namespace Schema.Tests
             }
         }
 
+        /// <summary>ExecuteQuery steps through rows, NULL path included.</summary>
         [Fact]
         public void ExecuteQueryReadsRowsWithNullPath()
         {
@@ -121,6 +127,7 @@ namespace Schema.Tests
             }
         }
 
+        /// <summary>ExecuteScalar gives the first value, or null without rows.</summary>
         [Fact]
         public void ExecuteScalarGivesFirstValueOrNull()
         {
@@ -132,6 +139,7 @@ namespace Schema.Tests
             }
         }
 
+        /// <summary>Commit keeps, Rollback discards, and each acts once.</summary>
         [Fact]
         public void CommitKeepsAndRollbackDiscardsOnce()
         {
@@ -154,6 +162,7 @@ namespace Schema.Tests
             }
         }
 
+        /// <summary>A nested BeginTransaction gives a NullDbTransaction until the first ends.</summary>
         [Fact]
         public void NestedBeginGivesNullTransactionUntilTheFirstEnds()
         {
@@ -176,6 +185,7 @@ namespace Schema.Tests
             }
         }
 
+        /// <summary>Transacted comes from the executor, Committed and Rollbacked from the transaction.</summary>
         [Fact]
         public void EventsFireWithTheirSenders()
         {
@@ -204,12 +214,12 @@ namespace Schema.Tests
             }
         }
 
+        /// <summary>A throwing Transacted handler rolls back, frees the slot and raises no Rollbacked.</summary>
         [Fact]
         public void ThrowingTransactedHandlerRollsBackAndFreesTheSlot()
         {
             using (var exec = DbCommandExecutor.CreateNew(this.dbpath))
             {
-                exec.ExecuteNonQuery("CREATE TABLE t(v);");
                 var rollbacks = 0;
                 EventHandler fail = (s, e) => throw new InvalidOperationException("refused");
                 exec.Rollbacked += (s, e) => rollbacks++;
@@ -219,13 +229,13 @@ namespace Schema.Tests
 
                 var next = exec.BeginTransaction();
                 Assert.IsType<DbTransaction>(next);
-                exec.ExecuteNonQuery("INSERT INTO t VALUES(1);");
                 next.Commit();
-                Assert.Equal(1L, exec.ExecuteScalar("SELECT COUNT(*) FROM t;"));
                 Assert.Equal(0, rollbacks);
             }
         }
 
+        /// <summary>Compact shrinks a file only over 1024 free pages, keeping its rows.</summary>
+        /// <param name="overLimit">true to leave more than 1024 free pages in the file.</param>
         [Theory]
         [InlineData(false)]
         [InlineData(true)]

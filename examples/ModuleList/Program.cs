@@ -23,7 +23,7 @@ namespace ModuleList
             {
                 using (DbCommandExecutor exec = DbCommandExecutor.CreateNew(args[0]))
                 {
-                    exec.ExecuteNonQuery(TableSchema.ModuleTables);                                                                         // Create the tables.
+                    exec.ExecuteNonQuery(TableSchema.ModuleTables);
                     IDbTransaction transaction = exec.BeginTransaction();
                     exec.ExecuteNonQuery(@"INSERT INTO modules VALUES('g-1', 'TestDefinition', 1, 'tests/idvd.xml', 'a1');
                                            INSERT INTO modules VALUES('g-2', 'TestDefinition', 3, 'tests/vth.xml', 'b2');
