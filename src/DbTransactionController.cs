@@ -67,10 +67,9 @@ namespace Agilent.B1500.Library.Schema
                 }
                 else
                 {
-                    this.transacting = true;
-                    // If BEGIN throws here, transacting stays true and every later call returns a
-                    // NullDbTransaction.
+                    // Marked only once BEGIN succeeded, so a refused BEGIN leaves the slot free.
                     var transaction = new DbTransaction(this.executor);
+                    this.transacting = true;
                     transaction.Transacted += new EventHandler(this.TransactedEventHandler);
                     return transaction;
                 }

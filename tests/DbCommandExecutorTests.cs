@@ -7,7 +7,7 @@ namespace Schema.Tests
     using Xunit;
 
     /// <summary>
-    /// Tests of the jobs in shared/JOBS.md, each in its own temporary folder.
+    /// Tests of creating, opening, querying, transacting in and compacting a database, each in its own temporary folder.
     /// </summary>
     public class DbCommandExecutorTests : IDisposable
     {
@@ -231,6 +231,25 @@ namespace Schema.Tests
                 Assert.IsType<DbTransaction>(next);
                 next.Commit();
                 Assert.Equal(0, rollbacks);
+            }
+        }
+
+        /// <summary>A refused BEGIN throws and leaves the slot free for a real transaction.</summary>
+        [Fact]
+        public void RefusedBeginLeavesTheSlotFree()
+        {
+            using (var exec = DbCommandExecutor.CreateNew(this.dbpath))
+            {
+                exec.ExecuteNonQuery(TableSchema.ModuleTables);
+                exec.ExecuteNonQuery("BEGIN;");
+                Assert.Throws<DbCommandExecutionException>(() => exec.BeginTransaction());
+                exec.ExecuteNonQuery("COMMIT;");
+
+                var next = exec.BeginTransaction();
+                Assert.IsType<DbTransaction>(next);
+                exec.ExecuteNonQuery("INSERT INTO modules VALUES('stray', 'Stray', 1, NULL, '22');");
+                next.Rollback();
+                Assert.Equal(0L, exec.ExecuteScalar("SELECT COUNT(*) FROM modules;"));
             }
         }
 
