@@ -288,14 +288,16 @@ namespace Agilent.B1500.Library.Schema
             // size.
             var connectionString = string.Format("Data Source={0};Version=3;New=False;Cache Size=16000;", dbpath);                           // Foromat the connection string.
 
+            SQLiteConnection connection = null;
             try
             {
-                var connection = new SQLiteConnection(connectionString);
+                connection = new SQLiteConnection(connectionString);
                 connection.Open();
                 return new DbCommandExecutor(connection);                                                                                     // Create DbCommandExecutor.
             }
             catch (SQLiteException ex)
             {
+                if (connection != null) { connection.Dispose(); }
                 throw new DbCommandExecutionException(ex.Message);                                                                            // Throw exception of Schema.Library.
             } 
         }
@@ -310,15 +312,17 @@ namespace Agilent.B1500.Library.Schema
             // provider's handling of New=True.
             var connectionString = string.Format("Data Source={0};Version=3;New=True;Cache Size=16000;", dbpath);                            // Foromat the connection string.
 
+            SQLiteConnection connection = null;
             try
             {
-                var connection = new SQLiteConnection(connectionString);
+                connection = new SQLiteConnection(connectionString);
                 connection.Open();
                 return new DbCommandExecutor(connection);                                                                                     // Create DbCommandExecutor.
 
             }
             catch (SQLiteException ex)
             {
+                if (connection != null) { connection.Dispose(); }
                 throw new DbCommandExecutionException(ex.Message);                                                                            // Throw exception of Schema.Library.
             } 
         }

@@ -91,11 +91,11 @@ namespace Agilent.B1500.Library.Schema
         {
             // Commit and Rollback act only once; after either, both calls return at once.
             if (!this.transacting) { return; }
+            // If COMMIT fails, the transaction stays open and no event is raised, so the caller
+            // can still roll it back.
+            this.executor.ExecuteNonQuery("COMMIT TRANSACTION;");
             try
             {
-                this.executor.ExecuteNonQuery("COMMIT TRANSACTION;");
-                // If COMMIT fails, Committed is not raised, but the finally block still clears the
-                // flag and raises Transacted so the controller accepts a new transaction.
                 this.committed(this, new EventArgs());
 
             }

@@ -253,6 +253,30 @@ namespace Schema.Tests
             }
         }
 
+        /// <summary>A COMMIT refused while another reader holds the file leaves the transaction open for Rollback.</summary>
+        [Fact]
+        public void RefusedCommitLeavesTheTransactionToRollback()
+        {
+            using (var exec = DbCommandExecutor.CreateNew(this.dbpath))
+            {
+                exec.ExecuteNonQuery(TableSchema.ModuleTables);
+                var transaction = exec.BeginTransaction();
+                exec.ExecuteNonQuery("INSERT INTO modules VALUES('stray', 'Stray', 1, NULL, '22');");
+                using (var other = DbCommandExecutor.Open(this.dbpath))
+                using (var reader = other.ExecuteQuery("SELECT key FROM metainfo;"))
+                {
+                    Assert.True(reader.Read());
+                    Assert.Throws<DbCommandExecutionException>(() => transaction.Commit());
+                }
+
+                transaction.Rollback();
+                Assert.Equal(0L, exec.ExecuteScalar("SELECT COUNT(*) FROM modules;"));
+                var next = exec.BeginTransaction();
+                Assert.IsType<DbTransaction>(next);
+                next.Commit();
+            }
+        }
+
         /// <summary>Compact shrinks a file only over 1024 free pages, keeping its rows.</summary>
         /// <param name="overLimit">true to leave more than 1024 free pages in the file.</param>
         [Theory]
