@@ -337,8 +337,8 @@ namespace Agilent.B1500.Library.Schema
             {
                 // freelist_count is the number of unused pages in the file; with the limit of 1024
                 // and, say, 4096-byte pages, compaction starts only once more than 4 MiB is free.
-                var pageSizeCurr = Convert.ToInt32(exec.ExecuteScalar("PRAGMA freelist_count"));
-                if (pageSizeCurr <= FREELIST_COUNT_LIMIT) { return; }
+                var freelistCount = Convert.ToInt32(exec.ExecuteScalar("PRAGMA freelist_count"));
+                if (freelistCount <= FREELIST_COUNT_LIMIT) { return; }
                 // VACUUM rewrites the whole file and cannot run inside an open transaction, so
                 // Compact opens its own short-lived connection.
                 exec.ExecuteNonQuery("VACUUM;");
