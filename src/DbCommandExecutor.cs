@@ -356,10 +356,9 @@ namespace Agilent.B1500.Library.Schema
         /// <returns>The number.</returns>
         private int GetThreadNumber()
         {
-            Thread currthread = Thread.CurrentThread;
             // The hash code of a Thread object equals its managed thread id, which is why it
             // serves as a thread number.
-            return currthread.GetHashCode();
+            return Thread.CurrentThread.GetHashCode();
         }
     }
 }

@@ -100,8 +100,7 @@ namespace Agilent.B1500.Library.Schema
             {
                 // Exceptions other than SQLiteException, such as a bad index or a failed cast, are
                 // not translated and reach the caller as they are.
-                int retval = reader.GetInt32(index);
-                return retval;
+                return reader.GetInt32(index);
             }
             catch (SQLiteException ex)
             {
@@ -116,8 +115,7 @@ namespace Agilent.B1500.Library.Schema
         {
             try
             {
-                string retval = reader.GetString(index);
-                return retval;
+                return reader.GetString(index);
             }
             catch (SQLiteException ex)
             {
@@ -129,8 +127,7 @@ namespace Agilent.B1500.Library.Schema
         /// <returns>The number.</returns>
         private int GetThreadNumber()
         {
-            Thread currthread = Thread.CurrentThread;
-            return currthread.GetHashCode();
+            return Thread.CurrentThread.GetHashCode();
         }
     }
 }
